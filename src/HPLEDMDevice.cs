@@ -6,7 +6,6 @@ using Com.HP.App.Device.Communication;
 using Com.HP.App.Device.HPHTTPProxy;
 using Com.HP.HPXML.DD.LEDMObjects;
 using Com.HP.App.HPTools.LogTools;
-using Com.HP.App.HPTools.TimeTools;
 using System.Threading;
 
 namespace Com.HP.App.Device

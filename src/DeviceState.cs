@@ -1,0 +1,8 @@
+namespace Com.HP.App.Device
+{
+    public enum DeviceState
+    {
+        Ready,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace Com.HP.App.HPTools.LogTools
+{
+    public enum LogMessageType
+    {
+        Information,
+        Error
+    }
+}

@@ -1,0 +1,7 @@
+namespace Com.HP.App.Device
+{
+    public interface IHPDevice
+    {
+        string Address { get; }
+    }
+}
