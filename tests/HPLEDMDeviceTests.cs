@@ -270,6 +270,22 @@ namespace Com.HP.App.Device.Tests
         }
 
         [Fact]
+        public void DiscoverDeviceMatchesTheMacAddressInTheNeighbourTable()
+        {
+            HttpWebCommunication communication = new HttpWebCommunication(new List<string>() { "127.0.0.2" });
+            communication.MacAddress = "02-00-00-00-00-99";
+            Assert.False(communication.DiscoverDevice());
+
+            string[] entry = File.ReadLines("/proc/net/arp").Skip(1).Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault();
+            if (entry != null)
+            {
+                communication.MacAddress = entry[3].Replace(':', '-').ToUpperInvariant();
+                Assert.True(communication.DiscoverDevice());
+                Assert.Equal(entry[0], communication.Address);
+            }
+        }
+
+        [Fact]
         public void StatusCategoriesTheEnumDoesNotNameReadAsUnknown()
         {
             byte[] data = Encoding.UTF8.GetBytes("<s:ProductStatusDyn xmlns:s=\"urn:status\"><s:Status><s:StatusCategory>calibrating</s:StatusCategory></s:Status><s:Status><s:StatusCategory>jammed</s:StatusCategory></s:Status></s:ProductStatusDyn>");
