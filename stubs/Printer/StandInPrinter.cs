@@ -43,12 +43,12 @@ namespace Printer
             m_listener = new HttpListener();
             m_listener.Prefixes.Add(string.Format("http://{0}:8080/", address));
             m_listener.Start();
-            Run(Serve);
+            Run(m_listener.GetContext, Answer);
             if (rawPort > 0)
             {
                 m_rawListener = new TcpListener(IPAddress.Parse(address), rawPort);
                 m_rawListener.Start();
-                Run(Receive);
+                Run(m_rawListener.AcceptTcpClient, Receive);
             }
         }
 
@@ -69,28 +69,30 @@ namespace Printer
             return document.Descendants().FirstOrDefault(element => element.Name.LocalName == localName);
         }
 
-        private void Run(ThreadStart loop)
+        /// <summary>
+        /// Accepts and handles one request or connection after another, on a thread of its own,
+        /// until the listener is closed.
+        /// </summary>
+        private void Run<T>(Func<T> accept, Action<T> handle)
         {
-            Thread thread = new Thread(loop);
+            Thread thread = new Thread(() =>
+            {
+                while (true)
+                {
+                    T next;
+                    try
+                    {
+                        next = accept();
+                    }
+                    catch (Exception ex) when (ex is HttpListenerException || ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
+                    {
+                        break;
+                    }
+                    handle(next);
+                }
+            });
             thread.Start();
             m_threads.Add(thread);
-        }
-
-        private void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = m_listener.GetContext();
-                }
-                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException)
-                {
-                    break;
-                }
-                Answer(context);
-            }
         }
 
         private void Answer(HttpListenerContext context)
@@ -151,25 +153,12 @@ namespace Printer
             context.Response.Close();
         }
 
-        private void Receive()
+        private void Receive(TcpClient client)
         {
-            while (true)
+            using (client)
+            using (FileStream file = new FileStream(m_rawOut, FileMode.Append))
             {
-                TcpClient client;
-                try
-                {
-                    client = m_rawListener.AcceptTcpClient();
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
-                {
-                    break;
-                }
-
-                using (client)
-                using (FileStream file = new FileStream(m_rawOut, FileMode.Append))
-                {
-                    client.GetStream().CopyTo(file);
-                }
+                client.GetStream().CopyTo(file);
             }
         }
         #endregion
