@@ -117,7 +117,13 @@ namespace Com.HP.App.Device
             get
             {
                 string result = null;
-                if (HttpCommunication.AddressList != null &&
+                HttpWebCommunication httpComm = HttpCommunication as HttpWebCommunication;
+                if (httpComm != null)
+                {
+                    // The address that requests go to, which TryConnect may have moved along the list
+                    result = httpComm.Address;
+                }
+                else if (HttpCommunication.AddressList != null &&
                     HttpCommunication.AddressList.Count > 0)
                 {
                     result = HttpCommunication.AddressList[0];
@@ -386,6 +392,7 @@ namespace Com.HP.App.Device
 
             hpLedmProductConfigDyn prodConfig = GetLedmTreeObject<hpLedmProductConfigDyn>();
             string dummyContactPerson = prodConfig.ContactPerson;
+            string previousPassword = m_devicePassword;
             try
             {
                 // ReaderWriterLock lets the thread that holds the writer lock acquire it again.
@@ -394,17 +401,19 @@ namespace Com.HP.App.Device
                 m_deviceReaderWriterLock.AcquireWriterLock(m_deviceReaderWriterLockTimeout);
                 hpLedmProductConfigDyn testProdConfig = CreateLedmObject<hpLedmProductConfigDyn>();
 
-                // Store off the passed in password in case we are successful
+                // Store off the passed in password in case we are successful; the previous one
+                // is put back when the probe fails
                 m_devicePassword = passwd; 
 
                 // A throwaway contact name is written only to probe authorisation: a "401" reply
-                // means the stored password was rejected, and any other code counts as accepted.
+                // means the stored password was rejected, a "904" reply that the device could not
+                // be reached, and any other code counts as accepted.
                 testProdConfig.ContactPerson = "pwtry";
                 HttpResponse httpResponse = SetLedmTreeObject(testProdConfig, SetType.Change);
 
                 // On success the original contact name, read before the lock was taken, is written
                 // back, so the probe leaves the device's contact field unchanged.
-                if (!httpResponse.ResponseCode.Equals("401"))
+                if (!httpResponse.ResponseCode.Equals("401") && !httpResponse.ResponseCode.Equals("904"))
                 {
                     testProdConfig.ContactPerson = dummyContactPerson;
                     SetLedmTreeObject(testProdConfig, SetType.Change);
@@ -419,6 +428,10 @@ namespace Com.HP.App.Device
             {
                 if (m_deviceReaderWriterLock.IsWriterLockHeld)
                 {
+                    if (!retValue)
+                    {
+                        m_devicePassword = previousPassword;
+                    }
                     m_deviceReaderWriterLock.ReleaseWriterLock();
                 }
             }
@@ -927,8 +940,8 @@ namespace Com.HP.App.Device
             return result;
         } 
         /// <summary>
-        /// The tree is fetched at most once. After a 200 reply the cached copy is reused and never
-        /// refreshed, even when the address changes.
+        /// The tree is fetched at most once. After a 200 reply the cached copy is reused; only the
+        /// address loop in TryConnect fetches it again.
         /// </summary>
         private bool GetDiscoveryTree()
         {
@@ -947,22 +960,20 @@ namespace Com.HP.App.Device
 
         /// <summary>
         /// Unlike GetDiscoveryTree, this calls the communication object directly, so a failure is
-        /// not retried through TryConnect. Any non-200 reply is turned into a "904" exception that
-        /// the address loop catches.
+        /// not retried through TryConnect, and it asks the device even when the tree is cached, so
+        /// the address loop learns whether the new address answers. Any non-200 reply is turned
+        /// into a "904" exception that the address loop catches.
         /// </summary>
         private bool GetDiscoveryTreeWithoutRetry()
         {
-            if (!m_discoveryTreeRetrieved)
+            HttpResponse response = HttpCommunication.HttpGetRequest(new HttpRequest(@"/DevMgmt/DiscoveryTree.xml"));
+            if (response.ResponseCode.Equals("200"))
             {
-                HttpResponse response = HttpCommunication.HttpGetRequest(new HttpRequest(@"/DevMgmt/DiscoveryTree.xml"));
-                if (response.ResponseCode.Equals("200"))
-                {
-                    m_discoveryTree = new hpLedmDiscoveryTree(response.ResponseData);
-                    m_discoveryTreeRetrieved = true;
-                } else
-                {
-                    throw new HttpCommunicationException(new HttpResponse("904"));
-                }
+                m_discoveryTree = new hpLedmDiscoveryTree(response.ResponseData);
+                m_discoveryTreeRetrieved = true;
+            } else
+            {
+                throw new HttpCommunicationException(new HttpResponse("904"));
             }
 
             return m_discoveryTreeRetrieved;
@@ -1024,7 +1035,7 @@ namespace Com.HP.App.Device
 
         private void SendDataUsingTcpClient(byte[] data, int tcpPort)
         {
-            // The connection goes to the first entry of the address list, so a TryConnect that
+            // The connection goes to Address, so a TryConnect that moves to another address or
             // changes the address list affects where the retry is sent.
             using (System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient(Address, tcpPort))
             {

@@ -150,6 +150,10 @@ namespace Com.HP.App.Device.Tests
                 Assert.False(device.TryDevicePassword("wrong"));
                 Assert.True(device.TryDevicePassword("secret"));
                 Assert.Equal("Office Manager", device.GetLedmTreeObject<hpLedmProductConfigDyn>().ContactPerson);
+
+                // A rejected password leaves the accepted one in use.
+                Assert.False(device.TryDevicePassword("wrong"));
+                Assert.Equal("200", device.SetLedmTreeObject(device.GetLedmTreeObject<hpLedmProductConfigDyn>(), HPLEDMDevice.SetType.Change).ResponseCode);
             }
         }
 
@@ -213,9 +217,12 @@ namespace Com.HP.App.Device.Tests
             using (StartPrinter(rawOut: rawOut))
             {
                 Connect("127.0.0.1").SendRawDataToDevice(data, 9100);
+
+                // The first address is dead: the retry goes to the address that TryConnect found.
+                Connect("127.0.0.2", "127.0.0.1").SendRawDataToDevice(data, 9100);
             }
 
-            Assert.Equal(data, File.ReadAllBytes(rawOut));
+            Assert.Equal(data.Concat(data), File.ReadAllBytes(rawOut));
         }
 
         [Fact]
@@ -234,12 +241,18 @@ namespace Com.HP.App.Device.Tests
         [Fact]
         public void TryConnectMovesToTheNextAddressAndStoresTheMacAddress()
         {
+            HPLEDMDevice cached = Connect("127.0.0.1", "127.0.0.2");
             using (StartPrinter())
             {
                 HPLEDMDevice device = Connect("127.0.0.2", "127.0.0.1");
                 Assert.Equal("SN00000001", device.GetLedmTreeObject<hpLedmProductConfigDyn>().SerialNumber);
                 Assert.Equal("02:00:00:00:00:01", device.MacAddress);
+                Assert.Equal("SN00000001", cached.GetLedmTreeObject<hpLedmProductConfigDyn>().SerialNumber);
             }
+
+            // With the discovery tree cached and every address dead, the search ends with "904".
+            HttpCommunicationException unreachable = Assert.Throws<HttpCommunicationException>(() => cached.GetLedmTreeObject<hpLedmProductConfigDyn>());
+            Assert.Equal("904", unreachable.Response.ResponseCode);
         }
         #endregion
 
