@@ -150,7 +150,7 @@ namespace Com.HP.App.Device
             HttpWebCommunication thisHttpComm = HttpCommunication as HttpWebCommunication;
 
             if (thisHttpComm != null &&
-                string.IsNullOrEmpty(((IHttpCommunication)thisHttpComm).MacAddress))
+                string.IsNullOrEmpty(thisHttpComm.MacAddress))
             {
                 try
                 {
@@ -158,7 +158,7 @@ namespace Com.HP.App.Device
 
                     if (ioConfig != null)
                     {
-                        ((IHttpCommunication)thisHttpComm).MacAddress = ioConfig.HardwareAddress;
+                        thisHttpComm.MacAddress = ioConfig.HardwareAddress;
                         result = true;
                     }
                 }
@@ -852,12 +852,12 @@ namespace Com.HP.App.Device
 
             if (httpComm != null)
             {
-                if (((IHttpCommunication)httpComm).MacAddress == null)
+                if (httpComm.MacAddress == null)
                 {
                     m_logger.LogInfo("MAC address is not exist in local device object, need to request it from device", LogMessageType.Error);
-                    if (((IHttpCommunication)httpComm).AddressList != null && ((IHttpCommunication)httpComm).AddressList.Count > 0)
+                    if (httpComm.AddressList != null && httpComm.AddressList.Count > 0)
                     {
-                        foreach (string address in ((IHttpCommunication)httpComm).AddressList)
+                        foreach (string address in httpComm.AddressList)
                         {
                             // The address that just failed is skipped. Only addresses other than
                             // the current one are tried.
@@ -886,7 +886,7 @@ namespace Com.HP.App.Device
                                             m_logger.LogInfo(String.Format("hpLedmIoConfigDyn tree retrieved for address: {0}", address), LogMessageType.Error);
                                             m_logger.LogInfo(String.Format("Using MAC address: {0}", ioConfig.HardwareAddress), LogMessageType.Error);
 
-                                            ((IHttpCommunication)httpComm).MacAddress = ioConfig.HardwareAddress;
+                                            httpComm.MacAddress = ioConfig.HardwareAddress;
                                             result = true;
                                         }
                                     }
@@ -931,7 +931,7 @@ namespace Com.HP.App.Device
                 }
                 else
                 {
-                    m_logger.LogInfo(String.Format("MAC address ({0}) valid, attempting to re-discover device", ((IHttpCommunication)httpComm).MacAddress), LogMessageType.Error);
+                    m_logger.LogInfo(String.Format("MAC address ({0}) valid, attempting to re-discover device", httpComm.MacAddress), LogMessageType.Error);
                     result = httpComm.DiscoverDevice();
                 }
 
