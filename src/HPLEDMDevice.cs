@@ -391,7 +391,7 @@ namespace Com.HP.App.Device
             bool retValue = false;
 
             hpLedmProductConfigDyn prodConfig = GetLedmTreeObject<hpLedmProductConfigDyn>();
-            string dummyContactPerson = prodConfig.ContactPerson;
+            string originalContactPerson = prodConfig.ContactPerson;
             string previousPassword = m_devicePassword;
             try
             {
@@ -415,7 +415,7 @@ namespace Com.HP.App.Device
                 // back, so the probe leaves the device's contact field unchanged.
                 if (!httpResponse.ResponseCode.Equals("401") && !httpResponse.ResponseCode.Equals("904"))
                 {
-                    testProdConfig.ContactPerson = dummyContactPerson;
+                    testProdConfig.ContactPerson = originalContactPerson;
                     SetLedmTreeObject(testProdConfig, SetType.Change);
                     retValue = true;
                 }
