@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Com.HP.App.Device.Communication;
-using Com.HP.App.Device.HPHTTPProxy;
+using Com.HP.App.Device.HPHTTPProxy.HPStreams;
 using Com.HP.HPXML.DD.LEDMObjects;
 using Com.HP.App.HPTools.LogTools;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace Com.HP.App.Device
@@ -453,7 +454,7 @@ namespace Com.HP.App.Device
                         // Try sending the data...
                         SendDataUsingTcpClient(data, tcpPort);
                     }
-                    catch (System.Net.Sockets.SocketException sex)
+                    catch (SocketException sex)
                     {
                         // ... didn't work, try to re-discover the device using the stored MAC address
                         if (TryConnect())
@@ -1037,9 +1038,9 @@ namespace Com.HP.App.Device
         {
             // The connection goes to Address, so a TryConnect that moves to another address or
             // changes the address list affects where the retry is sent.
-            using (System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient(Address, tcpPort))
+            using (TcpClient tcpClient = new TcpClient(Address, tcpPort))
             {
-                using (System.Net.Sockets.NetworkStream stream = tcpClient.GetStream())
+                using (NetworkStream stream = tcpClient.GetStream())
                 {
                     stream.Write(data, 0, data.Length);
                 }
@@ -1050,7 +1051,7 @@ namespace Com.HP.App.Device
         {
             // USB devices get raw data through the print port stream rather than TCP, so tcpPort
             // is ignored on this path.
-            using (Com.HP.App.Device.HPHTTPProxy.HPStreams.CompositeStream usbStream = new Com.HP.App.Device.HPHTTPProxy.HPStreams.CompositeStream(PortName, -1))
+            using (CompositeStream usbStream = new CompositeStream(PortName, -1))
             {
                 usbStream.Write(data, 0, data.Length);
             }
